@@ -1,0 +1,7 @@
+#!/usr/bin/env bash
+# Starts the local assistant; its arguments (--register-only, a launch link) are passed on.
+set -e
+cd "$(dirname "$0")"
+dotnet build assistant -nologo -v q >/dev/null
+. stubs/env.sh
+on_display mono assistant/bin/Debug/net48/CeramicLocalAssistant.exe "$@"

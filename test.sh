@@ -5,6 +5,7 @@ set -e
 cd "$(dirname "$0")"
 . stubs/env.sh
 dotnet build assistant -nologo -v q
+dotnet build stubs/service -nologo -v q
 dotnet build tests -nologo -v q
 export HOME=$(mktemp -d) DOTNET_NOLOGO=1
 xvfb-run -a dotnet test tests --no-build "$@"

@@ -469,11 +469,11 @@ public sealed class AutomationEngine {
   private void ValidatePath(string p,bool allowRoot=false){ValidatePathInRoot(root(),p,allowRoot);}
   private static void ValidatePathInRoot(string rootPath,string p,bool allowRoot=false){
     // Both paths are made absolute. Anything other than the root itself must start with root plus
-    // a backslash, so a sibling like "D:\\work2" does not pass for "D:\\work".
-    string parent=Path.GetFullPath(rootPath).TrimEnd('\\');p=Path.GetFullPath(p);
+    // the directory separator, so a sibling like "D:\\work2" does not pass for "D:\\work".
+    string parent=Path.GetFullPath(rootPath).TrimEnd(Path.DirectorySeparatorChar);p=Path.GetFullPath(p);
     // Queue folders are read-only source folders and may be deep. Descendant
     // checks still apply; only write/delete operations must stay below the root.
-    if((!allowRoot||!p.Equals(parent,StringComparison.OrdinalIgnoreCase))&&!p.StartsWith(parent+"\\",StringComparison.OrdinalIgnoreCase))throw new Exception("路径不在助手授权目录");
+    if((!allowRoot||!p.Equals(parent,StringComparison.OrdinalIgnoreCase))&&!p.StartsWith(parent+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new Exception("路径不在助手授权目录");
     // Every existing component from the path up to the root, the root included, must not be a
     // reparse point, so a link cannot lead outside the root.
     for(string current=p;!(current.Length<parent.Length);current=Path.GetDirectoryName(current)){

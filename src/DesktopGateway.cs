@@ -255,7 +255,7 @@ public class DesktopGateway
         // Only absolute paths on the fixed service host are allowed; "//" would become a
         // protocol-relative host and backslashes could alter parsing.
         if (!path.StartsWith("/") || path.StartsWith("//") || path.Contains("\\")) throw new Exception("Invalid path");
-        HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://ceramic-service.example" + path);
+        HttpWebRequest request = (HttpWebRequest)WebRequest.Create((Environment.GetEnvironmentVariable("CERAMIC_SERVICE_ORIGIN") ?? "https://ceramic-service.example") + path);
         request.Headers["X-Ceramic-Desktop-Version"] = Assembly.GetExecutingAssembly().GetName().Version.ToString();
         request.Proxy = null; request.KeepAlive = false;
         request.ServicePoint.Expect100Continue = false;

@@ -61,3 +61,27 @@ public static class Http {
         return Call(method, "http://127.0.0.1:17866" + path, body, "Origin", origin, "X-Ceramic-Token", token, "Content-Type", "application/json");
     }
 }
+
+/// <summary>
+/// The service stand-in (stubs/service) on a free port, with its own releases folder; the
+/// programs reach it through CERAMIC_SERVICE_ORIGIN.
+/// </summary>
+public sealed class ServiceStandIn : IDisposable {
+    public readonly string Origin, Releases = AssistantTest.NewFolder();
+    readonly System.Diagnostics.Process process;
+    public ServiceStandIn() {
+        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0); listener.Start(); var port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
+        var exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/service/bin/Debug/net48/Service.exe"));
+        process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "\"" + exe + "\" " + port + " \"" + Releases + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+        process.StandardOutput.ReadLine();
+        Origin = "http://127.0.0.1:" + port;
+        Environment.SetEnvironmentVariable("CERAMIC_SERVICE_ORIGIN", Origin);
+    }
+    /// <summary>A bearer token whose payload names the account, as the site's sign-in gives it.</summary>
+    public static string Bearer(string sub, bool scheduled = false) {
+        Func<string, string> encode = text => Convert.ToBase64String(Encoding.UTF8.GetBytes(text)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        return "Bearer " + encode("{\"alg\":\"none\"}") + "." + encode("{\"sub\":\"" + sub + "\",\"scheduled\":" + (scheduled ? "true" : "false") + "}") + ".x";
+    }
+    public Response Get(string path) { return Http.Call("GET", Origin + path, null, "Authorization", Bearer("shop-1")); }
+    public void Dispose() { try { process.Kill(); } catch (InvalidOperationException) { } }
+}

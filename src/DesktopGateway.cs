@@ -196,7 +196,7 @@ public class DesktopGateway
                 if (File.Exists(icon)) File.Replace(staging, icon, null, true); else File.Move(staging, icon);
             } finally { if (File.Exists(staging)) File.Delete(staging); }
         }
-        dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+        dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
         dynamic shortcut = shell.CreateShortcut(shortcutPath);
         string expectedIcon = icon + ",0";
         // The shortcut is saved only when the icon changed or any stored field differs, so a

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Web.Script.Serialization;
 using Xunit;
@@ -165,10 +164,7 @@ public class EngineTests : AssistantTest, IClassFixture<ServiceStandIn> {
 
 /// <summary>The engine's own rules, reached as the worker reaches them.</summary>
 public class EngineRuleTests : IClassFixture<ServiceStandIn> {
-    static object Call(object target, string name, params object[] args) {
-        var method = typeof(AutomationEngine).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance);
-        try { return method.Invoke(target, args); } catch (TargetInvocationException e) { throw e.InnerException; }
-    }
+    static object Call(object target, string name, params object[] args) { return Private.Call(typeof(AutomationEngine), target, name, args); }
     static string Output(object job, object config = null) {
         var js = new JavaScriptSerializer();
         return (string)Call(null, "OutputDirectory", js.DeserializeObject(js.Serialize(new { config = config ?? new { } })), js.DeserializeObject(js.Serialize(job)));

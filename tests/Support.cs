@@ -30,10 +30,22 @@ public abstract class AssistantTest : IDisposable {
         return Form;
     }
     protected T OnUi<T>(Func<T> action) { return (T)Form.Invoke(action); }
-    protected void Stop() { if (Form == null) return; Form.Invoke((Action)Form.Close); ui.Join(); Form = null; }
+    protected void Stop() { if (Form == null) return; if (!ui.Join(0)) try { Form.Invoke((Action)Form.Close); } catch (InvalidOperationException) { } ui.Join(); Form = null; }
     /// <summary>Starts the assistant paired with a fresh folder, as the desktop edition pairs it.</summary>
     protected string StartPaired(string folder) { Start(); OnUi(() => { Form.DesktopSelectFolder(folder); return 0; }); return Form.DesktopPair(); }
     public virtual void Dispose() { Stop(); }
+}
+
+public static class Private {
+    /// <summary>Calls a member that the programs keep private, as their own callers do.</summary>
+    public static object Call(Type type, object target, string name, params object[] args) {
+        var method = type.GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Instance);
+        try { return method.Invoke(target, args); } catch (System.Reflection.TargetInvocationException e) { throw e.InnerException; }
+    }
+    public static void WaitUntil(Func<bool> done) {
+        for (var end = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < end; Thread.Sleep(200)) try { if (done()) return; } catch (WebException) { }
+        throw new TimeoutException();
+    }
 }
 
 public sealed class Response {

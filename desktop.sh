@@ -15,4 +15,5 @@ cp stubs/msedge.exe "$work/Microsoft/Edge/Application/msedge.exe"
 cp stubs/msedge.exe "$work/Microsoft\\Edge\\Application\\msedge.exe"
 exe=$PWD/desktop/bin/Debug/net48/陶瓷AI桌面版.exe
 cd "$work"
-on_display bash -c 'mono "$0" "$@"; while pgrep -f "^[^ ]*mono[^ ]* .*陶瓷AI桌面版\.exe" >/dev/null; do sleep 1; done' "$exe" "$@"
+# tini adopts and reaps the copies that exit, so an update's restart sees the old one gone.
+on_display tini -s -- bash -c 'mono "$0" "$@"; while pgrep -f "^[^ ]*mono[^ ]* .*陶瓷AI桌面版\.exe" >/dev/null; do sleep 1; done' "$exe" "$@"

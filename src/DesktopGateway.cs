@@ -399,10 +399,11 @@ public class DesktopGateway
     [STAThread] public static void Main() {
         string[] args = Environment.GetCommandLineArgs(); bool background = args.Length > 1 && (args[1] == "--background" || args[1] == "--wait-for-update");
         if (args.Length == 3 && args[1] == "--wait-for-update") { int waitedProcess; if (!int.TryParse(args[2], out waitedProcess)) return;
-            // Waits up to 30 s for the old process; if it is still alive this run gives up. An
+            // Waits up to 30 s for the old process, looking it up every 100 ms (Mono cannot wait on
+            // a process it did not start); if it is still alive this run gives up. An
             // ArgumentException means it already exited. The extra 1.5 s lets its handles and port
             // close.
-            try { if (!Process.GetProcessById(waitedProcess).WaitForExit(30000)) return; } catch (ArgumentException) { } Thread.Sleep(1500); }
+            try { for (int i = 0; i < 300; i++) { Process.GetProcessById(waitedProcess).Dispose(); Thread.Sleep(100); } return; } catch (ArgumentException) { } Thread.Sleep(1500); }
         Application.EnableVisualStyles();
         try {
             string shortcut = InstallDesktopShortcut();

@@ -157,7 +157,8 @@ public sealed class AutomationEngine {
   }
   /// <summary>
   /// Any failure while reading state leaves the queue paused, so nothing starts automatically from
-  /// a file that could not be read.
+  /// a file that could not be read, and keeps a copy of that file as queue-v2.json.bad, since the
+  /// next save replaces it.
   /// </summary>
   private void Load(){try{if(File.Exists(stateFile)){var d=D(json.DeserializeObject(File.ReadAllText(stateFile,Encoding.UTF8)));tasks=A(d,"tasks").Select(x=>D(x)).ToList();library=A(d,"library").Select(x=>D(x)).ToList();userId=S(d,"userId","");paused=d.ContainsKey("paused")&&Convert.ToBoolean(d["paused"]);var e=S(d,"auth","");if(e!="")auth=Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(e),null,DataProtectionScope.CurrentUser));
     // The queue is explicit now. Recover volatile/old unexecuted tasks as
@@ -165,7 +166,7 @@ public sealed class AutomationEngine {
     bool migrateExplicitQueue=S(d,"queueMode","")!="explicit";foreach(var rec in tasks){rec["analyzing"]="";var s=S(rec,"state","");if(s=="preparing"){rec.Remove("preparationLeaseUntil");rec.Remove("preparationOwner");rec.Remove("preparationProgress");}else if(s=="running"||migrateExplicitQueue&&s=="queued"&&HasStarted(rec))rec["state"]="paused";else if(migrateExplicitQueue&&s=="queued")rec["state"]="waiting";else if(S(rec,"reviewPending","")=="1"&&s=="scheduled")rec["state"]="paused";
       // A queued or paused task with nothing pending is closed as completed or incomplete, so it
       // does not stay in the queue list forever.
-      if((S(rec,"state","")=="queued"||S(rec,"state","")=="paused")&&!HasPending(rec))rec["state"]=A(rec,"jobs").Any(x=>S(D(x),"state","")=="failed")?"incomplete":"completed";}}}catch{paused=true;}}
+      if((S(rec,"state","")=="queued"||S(rec,"state","")=="paused")&&!HasPending(rec))rec["state"]=A(rec,"jobs").Any(x=>S(D(x),"state","")=="failed")?"incomplete":"completed";}}}catch{paused=true;if(File.Exists(stateFile))File.Copy(stateFile,stateFile+".bad",true);}}
   /// <summary>
   /// The new state is written to a .tmp file and then swapped in with File.Replace, so a crash
   /// never leaves a half-written queue file. auth is stored with DPAPI for the current Windows user
@@ -660,7 +661,7 @@ public sealed class AutomationEngine {
         var jobs=A(task,"jobs");
         // The stop check happens between jobs. Jobs that are done, failed or deleted are skipped,
         // so a resumed task only handles what is left.
-        for(var i=0;i<jobs.Length;i++){if(S(task,"state","")=="paused"||S(task,"state","")=="deleted")break;var job=D(jobs[i]);if(S(job,"state","")=="done"||S(job,"state","")=="failed"||S(job,"state","")=="deleted")continue;
+        for(var i=0;i<jobs.Length;i++){Dictionary<string,object> job;lock(sync){if(S(task,"state","")=="paused"||S(task,"state","")=="deleted")break;job=D(jobs[i]);if(S(job,"state","")=="done"||S(job,"state","")=="failed"||S(job,"state","")=="deleted")continue;}
           if(S(job,"deliveryId","")==""){
             // submittingJob marks the job whose upload is in flight. Delete-pending and edit skip
             // this exact object, so a job cannot be removed or changed while its submission has no
@@ -691,7 +692,7 @@ public sealed class AutomationEngine {
               if(tries>0)job["error"]=S(job,"error","")+"（自动重试次数："+tries+"）";}
               Save();
             }
-            Report(task,deliveredFolder);
+            lock(sync)Report(task,deliveredFolder);
             // i-- makes the loop run the same job index again, now pending with an empty
             // deliveryId.
             if(retry){i--;Thread.Sleep(2000);}
@@ -711,7 +712,7 @@ public sealed class AutomationEngine {
           // A finished image clears the network-retry counters, so a later drop starts again from
           // the 5-second delay.
           lock(sync){job["state"]="done";job["error"]="";task.Remove("networkRetryAt");task.Remove("networkRetries");UpdateResultCounts(task);Save();}
-          Report(task,deliveredFolder);
+          lock(sync)Report(task,deliveredFolder);
         }
         // A deleted task, or a paused task that still has pending images, keeps its state and gets
         // no completion time.
@@ -723,7 +724,7 @@ public sealed class AutomationEngine {
           // durationSeconds runs from the first start, so time spent paused or waiting between
           // runs is included.
           task["completedAt"]=S(task,"state","")=="completed"?DateTime.UtcNow.ToString("o"):"";task["durationSeconds"]=(int)(DateTime.UtcNow-DateTime.Parse(S(task,"startedAt","")).ToUniversalTime()).TotalSeconds;Save();}
-        Report(task,deliveredFolder);
+        lock(sync)Report(task,deliveredFolder);
       }catch(Exception exception){
         // Only a task that is still running is changed here. A task that was paused or deleted
         // while it ran keeps the state the user set.

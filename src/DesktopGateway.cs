@@ -382,7 +382,10 @@ public class DesktopGateway
             if (ct.Contains("text/html")) data = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(data).Replace("<head>", "<head><script src=\"/desktop/bridge.js\"></script>").Replace("</head>", "<link rel=\"icon\" type=\"image/png\" sizes=\"256x256\" href=\"/desktop/app-icon-kiln.png\"></head>"));
             else if (ct.Contains("javascript")) data = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(data).Replace("127.0.0.1:17863", "127.0.0.1:17866"));
             string cookie = ""; string[] sc = resp.Headers.GetValues("Set-Cookie"); if (sc != null) foreach (string x in sc) if (x.StartsWith("ceramic_work_media=")) cookie += "Set-Cookie: " + Regex.Replace(x, ";\\s*(Secure|Domain=[^;]+)", "", RegexOptions.IgnoreCase) + "\r\n";
-            Send(s, (int)resp.StatusCode, ct, data, cookie); }
+            // A redirect keeps its Location, and a reply the browser no longer takes is not
+            // retried, so the request is not sent upstream again.
+            if (resp.Headers["Location"] != null) cookie += "Location: " + resp.Headers["Location"] + "\r\n";
+            try { Send(s, (int)resp.StatusCode, ct, data, cookie); } catch (IOException) { } }
         }
     }
     public void Open() {
@@ -511,8 +514,9 @@ public class DesktopGateway
             // check and creation one step, so concurrent writes never overwrite each other.
             for (int counter = 0; counter < 10000; counter++) { string output = Path.Combine(folder, counter == 0 ? name : Path.GetFileNameWithoutExtension(name) + "-" + counter + Path.GetExtension(name));
                 // An IOException is treated as a name clash only if the file now exists; any other
-                // IO failure is rethrown.
-                try { using (FileStream file = new FileStream(output, FileMode.CreateNew, FileAccess.Write)) file.Write(image, 0, image.Length); Reply(s, 200, new { ok = true }); return; } catch (IOException) { if (!File.Exists(output)) throw; } }
+                // IO failure is rethrown. The reply is sent outside, so a failed reply never writes
+                // the image again.
+                try { using (FileStream file = new FileStream(output, FileMode.CreateNew, FileAccess.Write)) file.Write(image, 0, image.Length); } catch (IOException) { if (!File.Exists(output)) throw; continue; } Reply(s, 200, new { ok = true }); return; }
             throw new Exception("同名文件过多");
         } else Reply(s, 404, new { error = "Unknown operation" });
     }

@@ -132,10 +132,10 @@ public class LocalAssistant : Form {
         catch (Exception e) { lock (gate) { pickError = e.Message; pickState = "failed"; } if (!fromWeb) MessageBox.Show(this, e.Message); }
         finally { TopMost = false; Hide(); lock (gate) picking = false; } }
     /// <summary>
-    /// After the trailing backslash is trimmed, a drive root like "C:\" becomes "C:", and the
+    /// After the trailing separator is trimmed, a drive root like "C:\" becomes "C:", and the
     /// length check rejects it.
     /// </summary>
-    void AuthorizeRoot(string chosen, bool preservePair = false) { Uri u; if (!Uri.TryCreate(site.Text.Trim(), UriKind.Absolute, out u) || (u.Scheme != "https" && u.Scheme != "http") || u.UserInfo != "") throw new Exception("网站地址无效"); chosen = Path.GetFullPath(chosen).TrimEnd('\\'); if (!Directory.Exists(chosen) || chosen.Length < 4 || Reparse(chosen)) throw new Exception("请选择普通任务目录，不能授权整个磁盘或链接目录");
+    void AuthorizeRoot(string chosen, bool preservePair = false) { Uri u; if (!Uri.TryCreate(site.Text.Trim(), UriKind.Absolute, out u) || (u.Scheme != "https" && u.Scheme != "http") || u.UserInfo != "") throw new Exception("网站地址无效"); chosen = Path.GetFullPath(chosen).TrimEnd(Path.DirectorySeparatorChar); if (!Directory.Exists(chosen) || chosen.Length < 4 || Reparse(chosen)) throw new Exception("请选择普通任务目录，不能授权整个磁盘或链接目录");
         // The preservePair argument is always overwritten here. The token survives only when the
         // new origin equals the current one and a token already exists; any other case pairs
         // afresh. 24 random bytes become 48 lowercase hex characters, the exact form RestorePair
@@ -144,7 +144,7 @@ public class LocalAssistant : Form {
         RememberFolder(chosen); SavePair();
         status.Text = "已授权：" + chosen + "\n生效网站：" + origin + "\n网页关闭后助手继续执行；关闭助手暂停执行。不会删除本地原图。"; }
     /// <summary>
-    /// Assumes p lies under root and that root has no trailing backslash, which AuthorizeRoot
+    /// Assumes p lies under root and that root has no trailing separator, which AuthorizeRoot
     /// ensures; the +1 skips the separator. Example: root "C:\t" and "C:\t\a\b.png" give "a/b.png".
     /// </summary>
     string Relative(string p) { return p.Substring(root.Length + 1).Replace('\\', '/'); }
@@ -216,7 +216,7 @@ public class LocalAssistant : Form {
         string siteOrigin, nonce;
         if (launch != "") {
             // An invalid link exits without opening a window. A valid one is first handed to a
-            // running instance, and a new window starts only if that fails.
+            // running instance, and a new window starts only if none answers.
             if (!ParseLaunch(launch, out siteOrigin, out nonce)) return;
             if (ForwardLaunch(launch)) return;
         }
@@ -269,6 +269,12 @@ public class LocalAssistant : Form {
                 client.UploadString("http://127.0.0.1:" + Port + "/launch", "POST", value);
                 return true;
             }
+        } catch (WebException e) {
+            // A running instance that refuses the link answers with its reason, which is shown
+            // here; only when none answers does a new window start.
+            if (e.Response == null) return false;
+            using (var reader = new StreamReader(e.Response.GetResponseStream())) MessageBox.Show(new JavaScriptSerializer().Deserialize<Dictionary<string, string>>(reader.ReadToEnd())["message"]);
+            return true;
         } catch { return false; }
     }
 }

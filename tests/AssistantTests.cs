@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -20,7 +21,7 @@ public class AssistantTests : AssistantTest {
         Start();
         var token = OnUi(() => {
             var use = Form.Controls.OfType<Button>().First(b => b.Text == "使用路径");
-            Form.Controls[Form.Controls.IndexOf(use) - 1].Text = folder; use.PerformClick(); return Form.DesktopPair();
+            Form.Controls[Form.Controls.IndexOf(use) - 1].Text = folder + Path.DirectorySeparatorChar; use.PerformClick(); return Form.DesktopPair();
         });
         Assert.Matches("^[a-f0-9]{48}$", token);
         Stop(); Start();
@@ -38,6 +39,16 @@ public class AssistantTests : AssistantTest {
         Assert.Equal(200, pair.Status);
         Assert.Equal(token, pair.Json["token"]);
         Assert.Equal(403, Http.Assistant("GET", "/launch-pair?nonce=" + nonce, null).Status);
+        // A link for another site is refused by the running window, and the second start shows why.
+        Exception failed = null; Form dialog = null;
+        var second = new Thread(() => { try { LocalAssistant.Main(new[] { "ceramic-assistant://connect?origin=https%3A%2F%2Fwww.portal.example&nonce=" + nonce }); } catch (Exception e) { failed = e; } });
+        second.SetApartmentState(ApartmentState.STA); second.Start();
+        Private.WaitUntil(() => !second.IsAlive || (dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != Form)) != null);
+        Assert.NotNull(dialog);
+        // Mono's message box keeps its text in this field.
+        Assert.Equal("网站地址与助手授权不一致，请先在助手中修改授权地址", dialog.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(dialog));
+        dialog.Invoke((Action)dialog.Close); second.Join();
+        Assert.Null(failed);
     }
 
     [Fact]

@@ -4,7 +4,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
 using Xunit;
@@ -107,7 +110,16 @@ public class DesktopTests : AssistantTest, IClassFixture<ServiceStandIn> {
         var script = Page("GET", "/app.js").Text;
         Assert.Contains("127.0.0.1:17866", script); Assert.DoesNotContain("17863", script);
         Assert.Equal(404, Page("GET", "/missing.css").Status);
+        // A redirect of the site is passed on with its Location.
+        var upstream = new HttpListener(); var origin = "http://127.0.0.1:" + FreePort(); upstream.Prefixes.Add(origin + "/"); upstream.Start();
+        ThreadPool.QueueUserWorkItem(_ => { var c = upstream.GetContext(); c.Response.StatusCode = 302; c.Response.RedirectLocation = "/login"; c.Response.Close(); });
+        Environment.SetEnvironmentVariable("CERAMIC_SERVICE_ORIGIN", origin);
+        try { var moved = Page("GET", "/account"); Assert.Equal(302, moved.Status); Assert.Equal("/login", moved.Headers["Location"]); }
+        finally { Environment.SetEnvironmentVariable("CERAMIC_SERVICE_ORIGIN", service.Origin); upstream.Close(); }
     }
+    static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); var port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return port; }
+    /// <summary>A browser connection that is gone by the time the reply is written.</summary>
+    sealed class ClosedConnection : MemoryStream { public override void Write(byte[] buffer, int offset, int count) { throw new IOException("closed"); } }
 
     [Fact]
     public void DownloadSettingsAreKeptPerAccountAndWritesStayInTheirFolder() {
@@ -122,6 +134,10 @@ public class DesktopTests : AssistantTest, IClassFixture<ServiceStandIn> {
         Assert.Equal(new[] { "图-1.jpg", "图.jpg" }, Directory.GetFiles(Path.Combine(folder, "2026-12-13")).Select(Path.GetFileName).OrderBy(x => x, StringComparer.Ordinal));
         Assert.Contains("日期无效", write("a.jpg", "2026/12/13").Text);
         Assert.Contains("文件名无效", write("..", "2026-12-13").Text);
+        // A browser gone before the reply: the image is still written once.
+        var headers = new Dictionary<string, string> { { "Authorization", ServiceStandIn.Bearer("shop-1") } };
+        Assert.Throws<IOException>(() => Call(gateway, "Native", "POST", "/desktop/download-write", headers, Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(new { name = "瓶.jpg", date = "2026-12-13", base64 = "AQID" })), new ClosedConnection()));
+        Assert.Single(Directory.GetFiles(Path.Combine(folder, "2026-12-13"), "瓶*"));
         Native("task-folder", new { path = folder });
         Assert.Equal(folder, LocalAssistant.LastFolder());
     }

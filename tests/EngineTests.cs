@@ -194,6 +194,13 @@ public class EngineRuleTests : IClassFixture<ServiceStandIn> {
     }
 
     [Fact]
+    public void AnUnreadableQueueFileIsKeptBeforeTheNextSave() {
+        var state = AssistantTest.NewFolder(); File.WriteAllText(Path.Combine(state, "queue-v2.json"), "{\"tasks\":[");
+        new AutomationEngine(() => "", () => AssistantTest.Site, id => id, state).PrepareUpdate();
+        Assert.Equal("{\"tasks\":[", File.ReadAllText(Path.Combine(state, "queue-v2.json.bad")));
+    }
+
+    [Fact]
     public void InterruptedDownloadResumesWithRanges() {
         var root = AssistantTest.NewFolder(); var state = AssistantTest.NewFolder(); var image = Path.Combine(root, "a.png");
         var bytes = new byte[100000]; new Random(1).NextBytes(bytes); new byte[] { 0x89, 0x50, 0x4E, 0x47, 13, 10, 26, 10 }.CopyTo(bytes, 0); File.WriteAllBytes(image, bytes);

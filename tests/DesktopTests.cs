@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -111,13 +110,12 @@ public class DesktopTests : AssistantTest, IClassFixture<ServiceStandIn> {
         Assert.Contains("127.0.0.1:17866", script); Assert.DoesNotContain("17863", script);
         Assert.Equal(404, Page("GET", "/missing.css").Status);
         // A redirect of the site is passed on with its Location.
-        var upstream = new HttpListener(); var origin = "http://127.0.0.1:" + FreePort(); upstream.Prefixes.Add(origin + "/"); upstream.Start();
+        var upstream = new HttpListener(); var origin = "http://127.0.0.1:" + ServiceStandIn.FreePort(); upstream.Prefixes.Add(origin + "/"); upstream.Start();
         ThreadPool.QueueUserWorkItem(_ => { var c = upstream.GetContext(); c.Response.StatusCode = 302; c.Response.RedirectLocation = "/login"; c.Response.Close(); });
         Environment.SetEnvironmentVariable("CERAMIC_SERVICE_ORIGIN", origin);
         try { var moved = Page("GET", "/account"); Assert.Equal(302, moved.Status); Assert.Equal("/login", moved.Headers["Location"]); }
         finally { Environment.SetEnvironmentVariable("CERAMIC_SERVICE_ORIGIN", service.Origin); upstream.Close(); }
     }
-    static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); var port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return port; }
     /// <summary>A browser connection that is gone by the time the reply is written.</summary>
     sealed class ClosedConnection : MemoryStream { public override void Write(byte[] buffer, int offset, int count) { throw new IOException("closed"); } }
 

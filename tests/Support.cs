@@ -82,13 +82,14 @@ public sealed class ServiceStandIn : IDisposable {
     public readonly string Origin, Releases = AssistantTest.NewFolder();
     readonly System.Diagnostics.Process process;
     public ServiceStandIn() {
-        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0); listener.Start(); var port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
+        var port = FreePort();
         var exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/service/bin/Debug/net48/Service.exe"));
         process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "\"" + exe + "\" " + port + " \"" + Releases + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
         process.StandardOutput.ReadLine();
         Origin = "http://127.0.0.1:" + port;
         Environment.SetEnvironmentVariable("CERAMIC_SERVICE_ORIGIN", Origin);
     }
+    public static int FreePort() { var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0); listener.Start(); var port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop(); return port; }
     /// <summary>A bearer token whose payload names the account, as the site's sign-in gives it.</summary>
     public static string Bearer(string sub, bool scheduled = false) {
         Func<string, string> encode = text => Convert.ToBase64String(Encoding.UTF8.GetBytes(text)).TrimEnd('=').Replace('+', '-').Replace('/', '_');

@@ -14,7 +14,7 @@ using Microsoft.Win32;
 using System.Windows.Forms;
 using System.Drawing;
 public class LocalAssistant : Form {
-    const int Port = 17866;
+    internal const int Port = 17866;
     readonly object gate = new object();
     readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = 8000000 };
     readonly Dictionary<string, string> files = new Dictionary<string, string>(), dirs = new Dictionary<string, string>();
@@ -27,10 +27,10 @@ public class LocalAssistant : Form {
     public bool DesktopPrepareUpdate() { return engine.PrepareUpdate(); }
     public void DesktopCancelUpdate() { engine.CancelUpdate(); }
     public void DesktopInitialize() {
-        site.Text = "http://127.0.0.1:17865";
+        site.Text = DesktopGateway.Origin;
         // The desktop edition always uses the fixed local origin. The default image folder is
         // authorized when nothing is paired yet or when a different origin was paired.
-        if (root == "" || origin != "http://127.0.0.1:17865") {
+        if (root == "" || origin != DesktopGateway.Origin) {
             var data = Path.Combine(DesktopGateway.Data, "任务图片");
             Directory.CreateDirectory(data);
             AuthorizeRoot(data, false);
@@ -92,14 +92,14 @@ public class LocalAssistant : Form {
         // The engine resolves file ids only through the current scan's list and rechecks the path
         // against the root on every use.
         engine = new AutomationEngine(() => root, () => origin, id => { string p; if (!files.TryGetValue(id, out p)) throw new Exception("文件不在授权列表，请重新读取"); return SafePath(root, p); }, null);
-        var l1 = new Label { Text = "网站地址（只授权此网站连接）", Left = 20, Top = 20, Width = 570 }; site.SetBounds(20, 48, 590, 30); site.Text = "https://portal.example";
-        var b = new Button { Text = "选择任务总文件夹并生成配对码", Left = 20, Top = 90, Width = 310, Height = 38 }; b.Click += (_, e) => Choose();
-        code.SetBounds(20, 143, 480, 30); code.ReadOnly = true; var c = new Button { Text = "复制配对码", Left = 510, Top = 140, Width = 100, Height = 35 }; c.Click += (_, e) => { if (code.Text.Length > 0) Clipboard.SetText(code.Text); };
+        var siteLabel = new Label { Text = "网站地址（只授权此网站连接）", Left = 20, Top = 20, Width = 570 }; site.SetBounds(20, 48, 590, 30); site.Text = "https://portal.example";
+        var chooseButton = new Button { Text = "选择任务总文件夹并生成配对码", Left = 20, Top = 90, Width = 310, Height = 38 }; chooseButton.Click += (_, e) => Choose();
+        code.SetBounds(20, 143, 480, 30); code.ReadOnly = true; var copyButton = new Button { Text = "复制配对码", Left = 510, Top = 140, Width = 100, Height = 35 }; copyButton.Click += (_, e) => { if (code.Text.Length > 0) Clipboard.SetText(code.Text); };
         folderPath.SetBounds(20, 188, 480, 30); folderPath.Text = LastFolder(); var pathButton = new Button { Text = "使用路径", Left = 510, Top = 186, Width = 100, Height = 35 };
         pathButton.Click += (_, e) => { try { AuthorizeRoot(folderPath.Text.Trim(), false); } catch (Exception ex) { MessageBox.Show(ex.Message); } };
         Controls.Add(folderPath); Controls.Add(pathButton);
         status.SetBounds(20, 235, 590, 110); status.Text = "选择目录后，在网站“自动执行”中连接。关闭本窗口即停止授权。";
-        Controls.AddRange(new Control[]{l1, site, b, code, c, status});
+        Controls.AddRange(new Control[]{siteLabel, site, chooseButton, code, copyButton, status});
         // Only the site URL box selects authorization. Changing it later cannot
         // rewrite any displayed pairing state by itself.
         site.TextChanged += delegate {
@@ -181,23 +181,23 @@ public class LocalAssistant : Form {
         // header, which ForwardLaunch sends.
         string host; if (first[0] == "POST" && first[1] == "/launch" && headers.TryGetValue("Host", out host) && host == "127.0.0.1:" + Port && headers.ContainsKey("X-Ceramic-Launch")) {
             try { AcceptLaunch(Encoding.UTF8.GetString(body)); Reply(s, 200, new { ok = true }, ""); } catch (Exception e) { Reply(s, 400, new { message = e.Message }, ""); } return; }
-        string launchOrigin; if (first[0] == "GET" && first[1].StartsWith("/launch-pair?nonce=") && headers.TryGetValue("Host", out host) && host == "127.0.0.1:" + Port && headers.TryGetValue("Origin", out launchOrigin)) {
-            if (this.launchNonce != "" && DateTime.UtcNow < launchExpiry && launchOrigin == this.launchOrigin && first[1] == "/launch-pair?nonce=" + this.launchNonce) {
-                if (root == "" || token == "") { Reply(s, 202, new { manual = true }, this.launchOrigin); return; }
-                if (origin != this.launchOrigin) { Reply(s, 403, new { message = "网站授权地址不一致" }, ""); return; }
+        string pairOrigin; if (first[0] == "GET" && first[1].StartsWith("/launch-pair?nonce=") && headers.TryGetValue("Host", out host) && host == "127.0.0.1:" + Port && headers.TryGetValue("Origin", out pairOrigin)) {
+            if (launchNonce != "" && DateTime.UtcNow < launchExpiry && pairOrigin == launchOrigin && first[1] == "/launch-pair?nonce=" + launchNonce) {
+                if (root == "" || token == "") { Reply(s, 202, new { manual = true }, launchOrigin); return; }
+                if (origin != launchOrigin) { Reply(s, 403, new { message = "网站授权地址不一致" }, ""); return; }
                 // The nonce is cleared after one token is handed out, so a launch link pairs once.
                 // The 202 reply above leaves it in place so the page can poll until a folder is
                 // chosen.
-                Reply(s, 200, new { token = token }, this.launchOrigin); this.launchNonce = ""; return; }
+                Reply(s, 200, new { token = token }, launchOrigin); launchNonce = ""; return; }
             Reply(s, 403, new { message = "启动连接已失效，请重新点击打开助手" }, ""); return; }
-        string site;
-        if (first[1] == "/health" && headers.TryGetValue("Host", out host) && host == "127.0.0.1:" + Port && headers.TryGetValue("Origin", out site)) {
+        string probeOrigin;
+        if (first[1] == "/health" && headers.TryGetValue("Host", out host) && host == "127.0.0.1:" + Port && headers.TryGetValue("Origin", out probeOrigin)) {
             // A probe identifies the assistant before the webpage stores a
             // pairing code. No user data is returned and unknown origins remain rejected.
-            Uri siteUri;
-            if (!Uri.TryCreate(site, UriKind.Absolute, out siteUri) || (siteUri.Scheme != "http" && siteUri.Scheme != "https") || siteUri.UserInfo != "") { Reply(s, 403, new { message = "网站地址无效" }, ""); return; }
-            if (first[0] == "OPTIONS") { Reply(s, 200, new { ok = true }, site); return; }
-            if (first[0] == "GET") { Reply(s, 200, new { contractVersion = 3, authorized = origin != "" && site == origin, message = origin == "" ? "请先在助手中选择任务文件夹并生成配对码" : (site != origin ? "助手授权的网站地址与当前网页不一致，请在助手中填写当前网页地址后重新配对" : "") }, site); return; } }
+            Uri probeUri;
+            if (!Uri.TryCreate(probeOrigin, UriKind.Absolute, out probeUri) || (probeUri.Scheme != "http" && probeUri.Scheme != "https") || probeUri.UserInfo != "") { Reply(s, 403, new { message = "网站地址无效" }, ""); return; }
+            if (first[0] == "OPTIONS") { Reply(s, 200, new { ok = true }, probeOrigin); return; }
+            if (first[0] == "GET") { Reply(s, 200, new { contractVersion = 3, authorized = origin != "" && probeOrigin == origin, message = origin == "" ? "请先在助手中选择任务文件夹并生成配对码" : (probeOrigin != origin ? "助手授权的网站地址与当前网页不一致，请在助手中填写当前网页地址后重新配对" : "") }, probeOrigin); return; } }
         string browserOrigin; if (!headers.TryGetValue("Host", out host) || host != "127.0.0.1:" + Port || !headers.TryGetValue("Origin", out browserOrigin) || origin == "" || browserOrigin != origin) { Reply(s, 403, new { message = "网站未授权" }, ""); return; }
         if (first[0] == "OPTIONS") { Reply(s, 200, new { ok = true }, origin); return; }
         string sent; if (!headers.TryGetValue("X-Ceramic-Token", out sent) || sent != token || token == "") { Reply(s, 403, new { message = "配对码无效或已更新" }, origin); return; }

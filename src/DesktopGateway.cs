@@ -248,7 +248,7 @@ public class DesktopGateway
     public DesktopGateway(LocalAssistant f) {
         form = f;
         byte[] b = new byte[32];
-        RandomNumberGenerator rng = RandomNumberGenerator.Create(); try { rng.GetBytes(b); } finally { if (rng != null) ((IDisposable)rng).Dispose(); }
+        using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) rng.GetBytes(b);
         secret = BitConverter.ToString(b).Replace("-", "").ToLowerInvariant();
     }
     public static HttpWebRequest CreateRequest(string path) {
@@ -353,7 +353,7 @@ public class DesktopGateway
                 // is accepted only for reads, which the check above cannot catch on its own.
                 if (parts[0] != "GET" && parts[0] != "HEAD" && (!h.TryGetValue("Origin", out origin) || origin != Origin)) { Reply(s, 403, new { error = "Missing origin" }); return; }
                 if (parts[1] == DesktopPageIcon || parts[1] == "/desktop/app-icon.png") { Send(s, 200, "image/png", ReadDesktopIconResource("png"), ""); return; }
-                if (parts[1] == "/desktop/bridge") { Reply(s, 200, new { pairCode = form.DesktopPair(), pairPort = 17866, version = Assembly.GetExecutingAssembly().GetName().Version.ToString(), update = updateState }); return; }
+                if (parts[1] == "/desktop/bridge") { Reply(s, 200, new { pairCode = form.DesktopPair(), pairPort = LocalAssistant.Port, version = Assembly.GetExecutingAssembly().GetName().Version.ToString(), update = updateState }); return; }
                 if (parts[1] == "/desktop/bridge.js") { Send(s, 200, "text/javascript; charset=utf-8", Encoding.UTF8.GetBytes(Bridge), ""); return; }
                 if (parts[1].StartsWith("/desktop/")) { Native(parts[0], parts[1], h, body, s); return; }
                 string method = parts[0], path = parts[1];
@@ -371,7 +371,7 @@ public class DesktopGateway
         // Only the ceramic_work_media cookie is forwarded upstream; the local secret cookie never
         // leaves the machine.
         if (h.TryGetValue("Cookie", out v)) { string[] cookies = v.Split(';'); string cookie = Array.Find(cookies, x => x.Trim().StartsWith("ceramic_work_media=")); if (cookie != null) r.Headers["Cookie"] = cookie.Trim(); }
-        if (body.Length > 0) { r.ContentLength = body.Length; Stream req = r.GetRequestStream(); try { req.Write(body, 0, body.Length); } finally { if (req != null) ((IDisposable)req).Dispose(); } }
+        if (body.Length > 0) { r.ContentLength = body.Length; using (Stream req = r.GetRequestStream()) req.Write(body, 0, body.Length); }
         // Error statuses with a body are relayed as-is instead of surfacing as a 502 from this
         // gateway.
         HttpWebResponse resp; try { resp = (HttpWebResponse)r.GetResponse(); } catch (WebException ex) { if (ex.Response == null) throw; resp = (HttpWebResponse)ex.Response; }
@@ -379,13 +379,13 @@ public class DesktopGateway
             resp.GetResponseStream().CopyTo(m); byte[] data = m.ToArray(); string ct = resp.ContentType ?? "application/octet-stream";
             // HTML pages get the bridge script and local icon injected; scripts have the old port
             // 17863 rewritten to the pair port 17866.
-            if (ct.Contains("text/html")) data = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(data).Replace("<head>", "<head><script src=\"/desktop/bridge.js\"></script>").Replace("</head>", "<link rel=\"icon\" type=\"image/png\" sizes=\"256x256\" href=\"/desktop/app-icon-kiln.png\"></head>"));
+            if (ct.Contains("text/html")) data = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(data).Replace("<head>", "<head><script src=\"/desktop/bridge.js\"></script>").Replace("</head>", "<link rel=\"icon\" type=\"image/png\" sizes=\"256x256\" href=\"" + DesktopPageIcon + "\"></head>"));
             else if (ct.Contains("javascript")) data = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(data).Replace("127.0.0.1:17863", "127.0.0.1:17866"));
-            string cookie = ""; string[] sc = resp.Headers.GetValues("Set-Cookie"); if (sc != null) foreach (string x in sc) if (x.StartsWith("ceramic_work_media=")) cookie += "Set-Cookie: " + Regex.Replace(x, ";\\s*(Secure|Domain=[^;]+)", "", RegexOptions.IgnoreCase) + "\r\n";
+            string extra = ""; string[] sc = resp.Headers.GetValues("Set-Cookie"); if (sc != null) foreach (string x in sc) if (x.StartsWith("ceramic_work_media=")) extra += "Set-Cookie: " + Regex.Replace(x, ";\\s*(Secure|Domain=[^;]+)", "", RegexOptions.IgnoreCase) + "\r\n";
             // A redirect keeps its Location, and a reply the browser no longer takes is not
             // retried, so the request is not sent upstream again.
-            if (resp.Headers["Location"] != null) cookie += "Location: " + resp.Headers["Location"] + "\r\n";
-            try { Send(s, (int)resp.StatusCode, ct, data, cookie); } catch (IOException) { } }
+            if (resp.Headers["Location"] != null) extra += "Location: " + resp.Headers["Location"] + "\r\n";
+            try { Send(s, (int)resp.StatusCode, ct, data, extra); } catch (IOException) { } }
         }
     }
     public void Open() {
@@ -428,7 +428,7 @@ public class DesktopGateway
             if (!first) {
                 if (background) return;
                 try {
-                    EventWaitHandle wake = EventWaitHandle.OpenExisting("Local\\CeramicDesktopActivateV1"); try { wake.Set(); } finally { if (wake != null) ((IDisposable)wake).Dispose(); }
+                    using (EventWaitHandle wake = EventWaitHandle.OpenExisting("Local\\CeramicDesktopActivateV1")) wake.Set();
                 } catch { MessageBox.Show("旧版本仍在运行，请退出旧版本及助手后再打开新版。账号和路径设置会保留。"); }
                 return;
             }
@@ -471,7 +471,7 @@ public class DesktopGateway
         string id = Convert.ToString(p["sub"]); if (id == "") throw new Exception("账号无效");
         // Settings files are keyed by the SHA-256 hex of the account's sub claim, so each account
         // gets its own download settings.
-        SHA256 fingerprint = SHA256.Create(); try { return Path.Combine(Data, "download-" + BitConverter.ToString(fingerprint.ComputeHash(Encoding.UTF8.GetBytes(id))).Replace("-", "") + ".json"); } finally { if (fingerprint != null) ((IDisposable)fingerprint).Dispose(); }
+        using (SHA256 fingerprint = SHA256.Create()) return Path.Combine(Data, "download-" + BitConverter.ToString(fingerprint.ComputeHash(Encoding.UTF8.GetBytes(id))).Replace("-", "") + ".json");
     }
     private Dictionary<string, object> Settings(Dictionary<string, string> h) {
         string file = SettingsPath(h); return File.Exists(file) ? json.Deserialize<Dictionary<string, object>>(File.ReadAllText(file)) : new Dictionary<string, object>();

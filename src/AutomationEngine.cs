@@ -74,7 +74,7 @@ public sealed class AutomationEngine {
   private void RequireTaskRoot(Dictionary<string,object> task){
     if(!string.Equals(NormalizedRoot(S(task,"root","")),NormalizedRoot(root()),StringComparison.OrdinalIgnoreCase))throw new Exception("请先切回任务原目录："+S(task,"root",""));
   }
-  internal static bool IsGeneratedOutput(string path){return Regex.IsMatch(Path.GetFileName(path),"^【自动出图】[0-9]{3,}-");}
+  internal static bool IsGeneratedOutput(string path){return Regex.IsMatch(Path.GetFileName(path),"^"+GeneratedOutputPrefix+"[0-9]{3,}-");}
   private static string OutputType(Dictionary<string,object> task,Dictionary<string,object> job){
     var type=S(job,"outputType",S(job,"type",""));
     switch(type){case "main":case "sku":case "white":case "transparent":case "detail":return type;}
@@ -200,7 +200,7 @@ public sealed class AutomationEngine {
     }
     if(route=="/v2/clear-success-records"&&method=="POST"){
       lock(sync){var t=OwnedTask(S(data,"id",""));var jobs=A(t,"jobs");var selected=new HashSet<int>();
-        foreach(var raw in A(data,"indices")){int index;var value=raw;
+        foreach(var value in A(data,"indices")){int index;
           if(!int.TryParse(Convert.ToString(value),out index)||index<0||index>=jobs.Length)throw new Exception("成功记录不存在");
           var state=S(D(jobs[index]),"state","");if(state!="done"&&state!="deleted")throw new Exception("只能清除已成功的记录");
           selected.Add(index);
@@ -210,7 +210,7 @@ public sealed class AutomationEngine {
         if(includedDone.Count==0)return new{ok=true,count=0};
         // The whole job record is replaced by a marker that holds only the state. The old objects
         // are kept in includedDone so a failed save can put them back.
-        foreach(var index in includedDone.Keys){var marker=new Dictionary<string,object>{{"state","deleted"}};jobs[index]=marker;}UpdateResultCounts(t);
+        foreach(var index in includedDone.Keys)jobs[index]=new Dictionary<string,object>{{"state","deleted"}};UpdateResultCounts(t);
         try{Save();}catch{
           // This command only removes history markers. It never deletes an
           // image file. If the marker cannot be persisted, restore the visible
@@ -477,7 +477,7 @@ public sealed class AutomationEngine {
     if((!allowRoot||!p.Equals(parent,StringComparison.OrdinalIgnoreCase))&&!p.StartsWith(parent+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new Exception("路径不在助手授权目录");
     // Every existing component from the path up to the root, the root included, must not be a
     // reparse point, so a link cannot lead outside the root.
-    for(string current=p;!(current.Length<parent.Length);current=Path.GetDirectoryName(current)){
+    for(string current=p;current.Length>=parent.Length;current=Path.GetDirectoryName(current)){
       if((File.Exists(current)||Directory.Exists(current))&&(File.GetAttributes(current)&FileAttributes.ReparsePoint)!=0)throw new Exception("不处理链接目录");
       // Every existing component up to the product folder itself must not be
       // a link, including a linked product folder or a file passed as one.
@@ -510,7 +510,7 @@ public sealed class AutomationEngine {
     var request=AutomationRequest(method,route,authorization);
     if(body!=null){request.ContentType=contentType;request.ContentLength=body.Length;using(var stream=request.GetRequestStream())stream.Write(body,0,body.Length);}    
     try{using(var response=(HttpWebResponse)request.GetResponse())using(var stream=response.GetResponseStream())using(var buffer=new MemoryStream()){stream.CopyTo(buffer);return buffer.ToArray();}}
-    catch(WebException exception){if(exception.Response==null)throw;using(var response=exception.Response){var http=response as HttpWebResponse;var status=http==null?HttpStatusCode.InternalServerError:http.StatusCode;if((status==HttpStatusCode.BadGateway||status==HttpStatusCode.ServiceUnavailable||status==HttpStatusCode.GatewayTimeout))throw new IOException("服务器暂时不可用（HTTP "+(int)status+"）");using(var reader=new StreamReader(response.GetResponseStream()))throw new Exception(reader.ReadToEnd());}}
+    catch(WebException exception){if(exception.Response==null)throw;using(var response=exception.Response){var http=response as HttpWebResponse;var status=http==null?HttpStatusCode.InternalServerError:http.StatusCode;if(status==HttpStatusCode.BadGateway||status==HttpStatusCode.ServiceUnavailable||status==HttpStatusCode.GatewayTimeout)throw new IOException("服务器暂时不可用（HTTP "+(int)status+"）");using(var reader=new StreamReader(response.GetResponseStream()))throw new Exception(reader.ReadToEnd());}}
   }
   private byte[] DownloadOutput(Dictionary<string,object> task,string id,string digest,int expected,out string partialPath){
     Guid parsedDelivery;
@@ -556,7 +556,7 @@ public sealed class AutomationEngine {
           // requested range.
           stream.Position=stream.Length;using(var source=response.GetResponseStream()){while(stream.Position<end+1){
             int read;
-            try{read=source.Read(buffer,0,(int)Math.Min((long)buffer.Length,end+1-stream.Position));}catch(IOException exception){throw new DownloadInterrupted("图片传输中断，已保留下载进度",exception);}
+            try{read=source.Read(buffer,0,(int)Math.Min(buffer.Length,end+1-stream.Position));}catch(IOException exception){throw new DownloadInterrupted("图片传输中断，已保留下载进度",exception);}
             // A stream that ends early keeps what was written. The retry then continues from
             // stream.Length.
             if(read==0)throw new DownloadInterrupted("图片未传完，已保留下载进度");
@@ -688,7 +688,7 @@ public sealed class AutomationEngine {
               // retryable. Without that metadata, the error text decides. A retry takes a new
               // requestKey and clears deliveryId, so the next Submit creates a new server
               // delivery. Expired deliveries are never retried.
-              if(S(status,"state","")=="failed"&&deliveryRetryable!=false&&tries<2){job["retries"]=tries+1;job["requestKey"]=Guid.NewGuid().ToString();job["deliveryId"]="";job["state"]="pending";retry=true;}else{job["state"]="failed";
+              if(S(status,"state","")=="failed"&&deliveryRetryable&&tries<2){job["retries"]=tries+1;job["requestKey"]=Guid.NewGuid().ToString();job["deliveryId"]="";job["state"]="pending";retry=true;}else{job["state"]="failed";
               if(tries>0)job["error"]=S(job,"error","")+"（自动重试次数："+tries+"）";}
               Save();
             }

@@ -681,9 +681,9 @@ public sealed class AutomationEngine {
           if(S(status,"state","")=="failed"||S(status,"state","")=="expired"){
             bool retry=false;
             lock(sync){
-              var debug=status.ContainsKey("metadata")?D(status["metadata"]):new Dictionary<string,object>();
+              var metadata=status.ContainsKey("metadata")?D(status["metadata"]):new Dictionary<string,object>();
               int tries=Convert.ToInt32(S(job,"retries","0"));job["error"]=S(status,"error","文件已过期");
-              bool deliveryRetryable=debug.ContainsKey("deliveryRetryable")?Convert.ToBoolean(debug["deliveryRetryable"]):S(status,"error","").IndexOf("自动修正额度已用完",StringComparison.Ordinal)<0;
+              bool deliveryRetryable=metadata.ContainsKey("deliveryRetryable")?Convert.ToBoolean(metadata["deliveryRetryable"]):S(status,"error","").IndexOf("自动修正额度已用完",StringComparison.Ordinal)<0;
               // A failed delivery is retried at most twice, and only when the server marks it
               // retryable. Without that metadata, the error text decides. A retry takes a new
               // requestKey and clears deliveryId, so the next Submit creates a new server

@@ -222,7 +222,7 @@ public class DesktopGateway
         string currentDirectory = Path.GetDirectoryName(current);
         foreach (string directory in Directory.EnumerateDirectories(currentDirectory)) {
             try {
-                Version launcherVersion; if (!Version.TryParse(Path.GetFileName(directory), out launcherVersion)
+                Version folderVersion; if (!Version.TryParse(Path.GetFileName(directory), out folderVersion)
                     || (File.GetAttributes(directory) & FileAttributes.ReparsePoint) != 0) continue;
                 string exe = Path.Combine(directory, DesktopExecutable);
                 if (!File.Exists(exe) || (File.GetAttributes(exe) & FileAttributes.ReparsePoint) != 0) continue;
@@ -390,12 +390,12 @@ public class DesktopGateway
     }
     public void Open() {
         if (shuttingDown || form.IsDisposed) return;
-        string edge = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"Microsoft\Edge\Application\msedge.exe");
-        if (!File.Exists(edge)) edge = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Google\Chrome\Application\chrome.exe");
-        if (!File.Exists(edge)) throw new Exception("请先安装 Microsoft Edge 或 Chrome");
+        string browser = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"Microsoft\Edge\Application\msedge.exe");
+        if (!File.Exists(browser)) browser = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Google\Chrome\Application\chrome.exe");
+        if (!File.Exists(browser)) throw new Exception("请先安装 Microsoft Edge 或 Chrome");
         // A dedicated profile folder under Data keeps the app window's storage separate from the
         // user's normal browser.
-        ProcessStartInfo psi = new ProcessStartInfo(edge, "--app=\"" + Origin + "/desktop-start?key=" + secret + "\" --user-data-dir=\"" + Path.Combine(Data, "browser") + "\" --no-first-run --start-maximized");
+        ProcessStartInfo psi = new ProcessStartInfo(browser, "--app=\"" + Origin + "/desktop-start?key=" + secret + "\" --user-data-dir=\"" + Path.Combine(Data, "browser") + "\" --no-first-run --start-maximized");
         psi.UseShellExecute = false;
         Process.Start(psi);
     }

@@ -615,7 +615,7 @@ public sealed class AutomationEngine {
   /// </summary>
   private void PrefetchNext(){Dictionary<string,object> next;lock(sync)next=Next();if(next==null)return;ThreadPool.QueueUserWorkItem(a=>{try{AnalyzeTask(next);}catch(Exception exception){lock(sync){next["analysisError"]=exception.Message;Save();}}});}
   private static void UpdateResultCounts(Dictionary<string,object> task){var jobs=A(task,"jobs");task["success"]=jobs.Count(x=>S(D(x),"state","")=="done");task["failed"]=jobs.Count(x=>S(D(x),"state","")=="failed");}
-  private void Report(Dictionary<string,object> t,string folder){var jobs=A(t,"jobs").Select(x=>D(x)).Where(j=>S(j,"state","")!="deleted").ToArray();var b=new StringBuilder();b.AppendLine("自动执行记录");b.AppendLine("标题："+S(D(t["config"]),"title",""));b.AppendLine("开始时间："+S(t,"startedAt",""));b.AppendLine("结束时间："+S(t,"completedAt",""));b.AppendLine("总张数："+jobs.Length);b.AppendLine("成功："+jobs.Count(j=>S(j,"state","")=="done"));b.AppendLine("失败："+jobs.Count(j=>S(j,"state","")=="failed"));b.AppendLine("用时秒："+S(t,"durationSeconds",""));foreach(var j in jobs)b.AppendLine(S(j,"name","")+" | "+S(j,"state","")+" | "+S(j,"error",""));File.WriteAllText(Path.Combine(folder,"执行统计.txt"),b.ToString(),new UTF8Encoding(false));}
+  private void Report(Dictionary<string,object> t,string folder){lock(sync){var jobs=A(t,"jobs").Select(x=>D(x)).Where(j=>S(j,"state","")!="deleted").ToArray();var b=new StringBuilder();b.AppendLine("自动执行记录");b.AppendLine("标题："+S(D(t["config"]),"title",""));b.AppendLine("开始时间："+S(t,"startedAt",""));b.AppendLine("结束时间："+S(t,"completedAt",""));b.AppendLine("总张数："+jobs.Length);b.AppendLine("成功："+jobs.Count(j=>S(j,"state","")=="done"));b.AppendLine("失败："+jobs.Count(j=>S(j,"state","")=="failed"));b.AppendLine("用时秒："+S(t,"durationSeconds",""));foreach(var j in jobs)b.AppendLine(S(j,"name","")+" | "+S(j,"state","")+" | "+S(j,"error",""));File.WriteAllText(Path.Combine(folder,"执行统计.txt"),b.ToString(),new UTF8Encoding(false));}}
   private void StartWaiting(IEnumerable<Dictionary<string,object>> scoped){foreach(var t in scoped.Where(t=>S(t,"state","")=="waiting"))t["state"]="queued";paused=false;}
   private bool Resumable(Dictionary<string,object> task){return S(task,"state","")=="paused"||paused&&S(task,"state","")=="queued";}
   // A scoped paused item means "continue the paused work", not "start another folder".
@@ -692,7 +692,7 @@ public sealed class AutomationEngine {
               if(tries>0)job["error"]=S(job,"error","")+"（自动重试次数："+tries+"）";}
               Save();
             }
-            lock(sync)Report(task,deliveredFolder);
+            Report(task,deliveredFolder);
             // i-- makes the loop run the same job index again, now pending with an empty
             // deliveryId.
             if(retry){i--;Thread.Sleep(2000);}
@@ -712,7 +712,7 @@ public sealed class AutomationEngine {
           // A finished image clears the network-retry counters, so a later drop starts again from
           // the 5-second delay.
           lock(sync){job["state"]="done";job["error"]="";task.Remove("networkRetryAt");task.Remove("networkRetries");UpdateResultCounts(task);Save();}
-          lock(sync)Report(task,deliveredFolder);
+          Report(task,deliveredFolder);
         }
         // A deleted task, or a paused task that still has pending images, keeps its state and gets
         // no completion time.
@@ -724,7 +724,7 @@ public sealed class AutomationEngine {
           // durationSeconds runs from the first start, so time spent paused or waiting between
           // runs is included.
           task["completedAt"]=S(task,"state","")=="completed"?DateTime.UtcNow.ToString("o"):"";task["durationSeconds"]=(int)(DateTime.UtcNow-DateTime.Parse(S(task,"startedAt","")).ToUniversalTime()).TotalSeconds;Save();}
-        lock(sync)Report(task,deliveredFolder);
+        Report(task,deliveredFolder);
       }catch(Exception exception){
         // Only a task that is still running is changed here. A task that was paused or deleted
         // while it ran keeps the state the user set.

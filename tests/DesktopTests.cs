@@ -127,13 +127,13 @@ public class DesktopTests : AssistantTest, IClassFixture<ServiceStandIn> {
         Func<string, string, Response> write = (name, date) => Native("download-write", new { name, date, base64 = "AQID" });
         Assert.Contains("请先选择下载目录", write("图.jpg", "2026-12-13").Text);
         // What a pick of the folder stores for the account.
-        File.WriteAllText((string)Call(gateway, "SettingsPath", new Dictionary<string, string> { { "Authorization", ServiceStandIn.Bearer("shop-1") } }), "{\"path\":\"" + folder + "\",\"organize\":true}");
+        var headers = new Dictionary<string, string> { { "Authorization", ServiceStandIn.Bearer("shop-1") } };
+        File.WriteAllText((string)Call(gateway, "SettingsPath", headers), "{\"path\":\"" + folder + "\",\"organize\":true}");
         write("../图.jpg", "2026-12-13"); write("图.jpg", "2026-12-13");
         Assert.Equal(new[] { "图-1.jpg", "图.jpg" }, Directory.GetFiles(Path.Combine(folder, "2026-12-13")).Select(Path.GetFileName).OrderBy(x => x, StringComparer.Ordinal));
         Assert.Contains("日期无效", write("a.jpg", "2026/12/13").Text);
         Assert.Contains("文件名无效", write("..", "2026-12-13").Text);
         // A browser gone before the reply: the image is still written once.
-        var headers = new Dictionary<string, string> { { "Authorization", ServiceStandIn.Bearer("shop-1") } };
         Assert.Throws<IOException>(() => Call(gateway, "Native", "POST", "/desktop/download-write", headers, Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(new { name = "瓶.jpg", date = "2026-12-13", base64 = "AQID" })), new ClosedConnection()));
         Assert.Single(Directory.GetFiles(Path.Combine(folder, "2026-12-13"), "瓶*"));
         Native("task-folder", new { path = folder });
